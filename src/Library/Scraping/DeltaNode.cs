@@ -1,0 +1,11 @@
+using System;
+
+namespace ZenveMex.Scraping
+{
+    public class DeltaNode
+    {
+        public DeltaNodeType Type { get; set; }
+        public string Id { get; set; }
+        public string Content { get; set; }
+    }
+}
