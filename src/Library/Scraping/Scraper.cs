@@ -31,6 +31,7 @@ namespace ZenveMex.Scraping
 
         public Scraper()
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Cookies = new CookieContainer();
             rxCharSet = new Regex("(?<=charset=)\\S+$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
