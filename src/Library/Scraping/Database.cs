@@ -9,7 +9,7 @@ namespace ZenveMex.Database
         private bool _disposed;
         private readonly SqlConnection _connection;
 
-        private Database(string connectionString)
+        public Database(string connectionString)
         {
             _connection = new SqlConnection(connectionString);
             _connection.Open();
