@@ -81,6 +81,8 @@ namespace ZenveMex.Extensions
                             if (quot) quot = false; else quot = true;
                             continue;
                         }
+                        val.Append(line[i++]);
+                        continue;
                     }
                     if ((line[i] == ',') && (!quot))
                     {
@@ -148,7 +150,7 @@ namespace ZenveMex.Extensions
         public static string AddRelativeUrl(this string baseUrl, string relativeUrl)
         {
             if (relativeUrl.StartsWith("http:") || relativeUrl.StartsWith("https:")) return relativeUrl;
-            string result = baseUrl.ReplaceRegex("/[^/]+$", "/" + relativeUrl);
+            string result = baseUrl.ReplaceRegex("/[^/]*$", "/" + relativeUrl);
             result = result.ReplaceRegex(@"/[^/]+?/\.\./", "/");
             return result;
         }

@@ -16,6 +16,7 @@ namespace WebUtilitiesLib.Tests
         public void ParsesCsv()
         {
             Assert.Equal(new[] { new[] { "a", "b,c", "" }, new[] { "d", "e", "f" } }, "a,\"b,c\",\nd,e,f".CSV2Table());
+            Assert.Equal(new[] { new[] { "a", "b\"c", "d" }, new[] { "x", "", "y" } }, "a,\"b\"\"c\",d\nx,\"\",y".CSV2Table());
         }
 
         [Fact]
@@ -39,6 +40,8 @@ namespace WebUtilitiesLib.Tests
         public void AddsRelativeUrl()
         {
             Assert.Equal("http://h/dir/next.aspx", "http://h/dir/sub/page.aspx".AddRelativeUrl("../next.aspx"));
+            Assert.Equal("http://h/dir/next.aspx", "http://h/dir/page.aspx".AddRelativeUrl("next.aspx"));
+            Assert.Equal("http://h/dir/next.aspx", "http://h/dir/".AddRelativeUrl("next.aspx"));
             Assert.Equal("https://o/x", "http://h/dir/page.aspx".AddRelativeUrl("https://o/x"));
         }
     }

@@ -30,6 +30,15 @@ namespace WebUtilitiesLib.Tests
         }
 
         [Fact]
+        public void KeepsColumnsWhenFirstValueIsEmpty()
+        {
+            var file = new DelimitedFile();
+            file.WriteToFile(path, new List<Person> { new Person { Name = "Ann" } });
+            file.AppendRow(path, new Person { Age = 4 });
+            Assert.Equal("Age|Name\n|Ann\n\n|4", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void WritesListInColumnOrderWithCsvQuoting()
         {
             new CSVFile().WriteToFile(path, new List<Person> { new Person { Name = "Ann \"A\"", Age = 30 } });

@@ -34,7 +34,7 @@ namespace ZenveMex.Files
             foreach (var prop in props)
             {
                 var value = prop.GetValue(item, null);
-                result.AppendFormat(Format, result.ToString() == "\n" ? "" : Delimiter, value == null ? "" : ProcessValue(value.ToString()));
+                result.AppendFormat(Format, prop == props[0] ? "" : Delimiter, value == null ? "" : ProcessValue(value.ToString()));
             }
             File.AppendAllText(fileName, result.ToString());
         }
@@ -75,7 +75,7 @@ namespace ZenveMex.Files
                     foreach (var prop in properties)
                     {
                         var value = prop.GetValue(item, null);
-                        row.AppendFormat(Format, row.Length > 0 ? Delimiter : "", value == null ? "" : ProcessValue(value.ToString()));
+                        row.AppendFormat(Format, prop == properties[0] ? "" : Delimiter, value == null ? "" : ProcessValue(value.ToString()));
                     }
 
                     sw.WriteLine(row.ToString());
