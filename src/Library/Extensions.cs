@@ -150,8 +150,9 @@ namespace ZenveMex.Extensions
         public static string AddRelativeUrl(this string baseUrl, string relativeUrl)
         {
             if (relativeUrl.StartsWith("http:") || relativeUrl.StartsWith("https:")) return relativeUrl;
-            string result = baseUrl.ReplaceRegex("/[^/]*$", "/" + relativeUrl);
-            result = result.ReplaceRegex(@"/[^/]+?/\.\./", "/");
+            string result = relativeUrl.StartsWith("/") ? baseUrl.ReplaceRegex("(?<=//[^/]+)(/.*)?$", relativeUrl) : baseUrl.ReplaceRegex("/[^/]*$", "/" + relativeUrl);
+            while (result.Match(@"/[^/]+?/\.\./").Success)
+                result = result.ReplaceRegex(@"/[^/]+?/\.\./", "/");
             return result;
         }
     }

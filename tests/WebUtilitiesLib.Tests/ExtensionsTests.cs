@@ -42,6 +42,8 @@ namespace WebUtilitiesLib.Tests
             Assert.Equal("http://h/dir/next.aspx", "http://h/dir/sub/page.aspx".AddRelativeUrl("../next.aspx"));
             Assert.Equal("http://h/dir/next.aspx", "http://h/dir/page.aspx".AddRelativeUrl("next.aspx"));
             Assert.Equal("http://h/dir/next.aspx", "http://h/dir/".AddRelativeUrl("next.aspx"));
+            Assert.Equal("http://h/x.aspx", "http://h/dir/page.aspx".AddRelativeUrl("/x.aspx"));
+            Assert.Equal("http://h/x.aspx", "http://h/a/b/page.aspx".AddRelativeUrl("../../x.aspx"));
             Assert.Equal("https://o/x", "http://h/dir/page.aspx".AddRelativeUrl("https://o/x"));
         }
     }

@@ -7,11 +7,11 @@ namespace WebUtilitiesLib.Tests
     public class HtmlContentTests
     {
         private const string Page = "<html><body>" +
-            "<a id=\"next\" href=\"page2.aspx\">Next</a>" +
-            "<input type=\"hidden\" name=\"token\" value=\"abc\" />" +
+            "<a id=\"next\" href=\"page2.aspx\">Next</a><a href=\"c.aspx\">C++ (new)</a>" +
+            "<input type=\"hidden\" name=\"token\" value=\"abc\" /><input name=\"item[1]\" value=\"x\" />" +
             "<span class=\"title\">Hello <b>World</b></span>" +
             "<div id=\"outer\">A<div>B</div>C</div>" +
-            "<p class=\"item\">one</p><p class=\"item\">two</p>" +
+            "<p class=\"item\">one</p><p class=\"item\">two</p><p class=\"item\" />" +
             "<table id=\"t\"><tr><td>a &amp; b</td><td><b>2</b></td></tr><tr><td>x</td><td>y</td></tr></table>" +
             "</body></html>";
 
@@ -23,6 +23,8 @@ namespace WebUtilitiesLib.Tests
             Assert.Equal("page2.aspx", content.GetUrlByAnchorText("Next"));
             Assert.Equal("page2.aspx", content.GetUrlByAnchorId("next"));
             Assert.Equal("abc", content.GetValueOfInputByName("token"));
+            Assert.Equal("c.aspx", content.GetUrlByAnchorText("C++ (new)"));
+            Assert.Equal("x", content.GetValueOfInputByName("item[1]"));
             Assert.Equal("", content.GetValueOfInputByName("missing"));
         }
 

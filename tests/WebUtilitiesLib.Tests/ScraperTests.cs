@@ -109,6 +109,18 @@ namespace WebUtilitiesLib.Tests
         }
 
         [Fact]
+        public void SendsBackCombinedCookies()
+        {
+            server.SetCookie = "a=1; expires=Wed, 01 Jan 2031 00:00:00 GMT,b=x=y; path=/,c=3; path=/";
+            scraper.Get(server.Url);
+            server.SetCookie = "c=4; path=/";
+            scraper.Get(server.Url);
+            Assert.Equal("a=1; b=x=y; c=3", server.Headers["Cookie"]);
+            scraper.Get(server.Url);
+            Assert.Equal("a=1; b=x=y; c=4", server.Headers["Cookie"]);
+        }
+
+        [Fact]
         public void GetsMsAjaxDelta()
         {
             server.ContentType = "text/plain; charset=utf-8";

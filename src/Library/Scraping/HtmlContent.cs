@@ -41,7 +41,7 @@ namespace ZenveMex.Scraping
         public string GetUrlByAnchorText(string text)
         {
             Match m = Regex.Match(Content,
-                "(?<=<a[^>]*?href=\")[^\"]+?(?=\"[^>]*?>\\s*?" + text + "\\s*?</a>)",
+                "(?<=<a[^>]*?href=\")[^\"]+?(?=\"[^>]*?>\\s*?" + Regex.Escape(text) + "\\s*?</a>)",
                 RegexOptions.Singleline | RegexOptions.IgnoreCase);
             if (!m.Success) return "";
             return m.Value;
@@ -60,7 +60,7 @@ namespace ZenveMex.Scraping
         public string GetValueOfInputByName(string name)
         {
             Match m = Regex.Match(Content,
-                "(?<=<input[^>]*?name=\"" + name + "\"[^>]*?value=\")[^\"]+?(?=\"[^>]*?>)",
+                "(?<=<input[^>]*?name=\"" + Regex.Escape(name) + "\"[^>]*?value=\")[^\"]+?(?=\"[^>]*?>)",
                 RegexOptions.Singleline | RegexOptions.IgnoreCase);
             if (!m.Success) return "";
 
@@ -82,7 +82,13 @@ namespace ZenveMex.Scraping
         {
             string c = start < Content.Length ? Content.Substring(start) : "";
 
-            if (Regex.IsMatch(c, string.IsNullOrEmpty(attr) ?
+            Match m = Regex.Match(c,
+                string.IsNullOrEmpty(attr) ?
+                    string.Format("<\\s*?{0}(>|\\s+[^>]*?>)", tag)
+                    : string.Format("<\\s*?{0}\\s+?[^>]*?{1}\\s*?=\\s*?(?<quot>\\s*?|'|\"){2}\\k<quot>[^>]*?>", tag, attr, value),
+                RegexOptions.Singleline | RegexOptions.IgnoreCase);
+
+            if (Regex.IsMatch(m.Success ? c.Substring(0, m.Index + m.Length) : c, string.IsNullOrEmpty(attr) ?
                     string.Format("<\\s*?{0}(/|\\s+[^>]*?/)\\s*?>", tag)
                     : string.Format("<\\s*?{0}\\s+?[^>]*?{1}\\s*?=\\s*?(?<quot>\\s*?|'|\"){2}\\k<quot>[^>]*?/\\s*?>", tag, attr, value),
                 RegexOptions.Singleline | RegexOptions.IgnoreCase))
@@ -91,11 +97,6 @@ namespace ZenveMex.Scraping
                 return new HtmlContent("");
             }
 
-            Match m = Regex.Match(c,
-                string.IsNullOrEmpty(attr) ?
-                    string.Format("<\\s*?{0}(>|\\s+[^>]*?>)", tag)
-                    : string.Format("<\\s*?{0}\\s+?[^>]*?{1}\\s*?=\\s*?(?<quot>\\s*?|'|\"){2}\\k<quot>[^>]*?>", tag, attr, value),
-                RegexOptions.Singleline | RegexOptions.IgnoreCase);
             if (m.Success)
             {
                 pos = m.Index + start;

@@ -129,7 +129,7 @@ namespace ZenveMex.Scraping
                 throw;
             }
             var rawCookie = resp.Headers[HttpResponseHeader.SetCookie];
-            if ((rawCookie != null) && rawCookie.Match("=([^;]+,)+[^;]*;").Success)
+            if ((rawCookie != null) && (RawCookies != null || rawCookie.Match("=([^;]+,)+[^;]*;").Success))
             {
                 if (RawCookies == null) RawCookies = new Dictionary<string, string>();
 
@@ -137,7 +137,8 @@ namespace ZenveMex.Scraping
 
                 foreach (var c in cookiePairs)
                 {
-                    var cc = c.Split('=');
+                    var ci = c.LastIndexOf(',') + 1;
+                    var cc = c.Substring(c.IndexOf('=', ci) >= 0 ? ci : 0).Split(new[] { '=' }, 2);
 
                     if (cc.Length == 2)
                     {
@@ -166,6 +167,7 @@ namespace ZenveMex.Scraping
             Referer = resp.ResponseUri.ToString();
 
             var cont = GetResponseContent(resp, isMsAjax);
+            resp.Close();
             if (isMsAjax)
             {
                 MsAjaxContent ac = (MsAjaxContent)cont;
