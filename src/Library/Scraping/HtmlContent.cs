@@ -101,30 +101,30 @@ namespace ZenveMex.Scraping
             {
                 pos = m.Index + start;
                 int st = m.Index + m.Value.Length;
-                var lly = Regex.Matches(c.Substring(st), string.Format("<\\s*?{0}(\\s+?[^>]*?[^/])?>", tag), RegexOptions.Singleline | RegexOptions.IgnoreCase);
-                var lmm = Regex.Matches(c.Substring(st), string.Format("</\\s*?{0}\\s*?>", tag), RegexOptions.Singleline | RegexOptions.IgnoreCase);
-                var li = 0;
-                var mi = 0;
+                var openTags = Regex.Matches(c.Substring(st), string.Format("<\\s*?{0}(\\s+?[^>]*?[^/])?>", tag), RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                var closeTags = Regex.Matches(c.Substring(st), string.Format("</\\s*?{0}\\s*?>", tag), RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                var openIndex = 0;
+                var closeIndex = 0;
                 var count = 0;
                 var end = c.Length - st;
-                while (mi < lmm.Count)
+                while (closeIndex < closeTags.Count)
                 {
-                    if (li >= lly.Count || lmm[mi].Index < lly[li].Index)
+                    if (openIndex >= openTags.Count || closeTags[closeIndex].Index < openTags[openIndex].Index)
                     {
                         if (count > 0)
                         {
-                            mi++;
+                            closeIndex++;
                             count--;
                         }
                         else
                         {
-                            end = lmm[mi].Index;
+                            end = closeTags[closeIndex].Index;
                             break;
                         }
                     }
                     else
                     {
-                        li++;
+                        openIndex++;
                         count++;
                     }
                 }
@@ -148,10 +148,10 @@ namespace ZenveMex.Scraping
             while (true)
             {
                 int np;
-                HtmlContent manual = GetTagContentByAttrVal(tag, attr, value, pos, out np);
-                if ((manual == null) || (np < 0)) break;
-                result.Add(manual);
-                pos = np + Math.Max(manual.ToString().Length, 1);
+                HtmlContent tagContent = GetTagContentByAttrVal(tag, attr, value, pos, out np);
+                if ((tagContent == null) || (np < 0)) break;
+                result.Add(tagContent);
+                pos = np + Math.Max(tagContent.ToString().Length, 1);
             }
             return result;
         }
